@@ -220,7 +220,7 @@ namespace ShoperParam
                         // For non-VSPSQL2K types, the stored name becomes the full file path. For
                         // example, path C:\Data and name X.mdb give C:\Data\X.mdb.
                         multiDBDtls[i].MuDBDbname = multiDBDtls[i].MuDBDbpath + @"\" + multiDBDtls[i].MuDBDbname;
-                        multiDBDtls[i].MuDConString = "Provider=" + multiDBDtls[i].MuDBProvider + "Data Source=" +
+                        multiDBDtls[i].MuDConString = "Provider=" + multiDBDtls[i].MuDBProvider + ";Data Source=" +
                                                       multiDBDtls[i].MuDBDbname + ";Jet OLEDB:Database Password=" +
                                                       multiDBDtls[i].MuDBDbPwd + ";";
                     }
