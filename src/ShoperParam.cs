@@ -307,6 +307,7 @@ namespace ShoperParam
                 if (testStr.Substring(1, 10) == "/VATESTING")
                 {
                     testStr.Substring(11);
+                    str.Close();
                     return false; // VATESTING FLAG
                 }
                 else
@@ -325,6 +326,7 @@ namespace ShoperParam
 
                     lbuf = new byte[strlen];
                     str1.Read(lbuf, 0, strlen);
+                    str1.Close();
 
                     // Payload bytes start at offset 15. Each one is decoded by subtracting 12, and
                     // the checksum weights it by its position, with the first payload byte

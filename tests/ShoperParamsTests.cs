@@ -59,6 +59,8 @@ namespace ShoperParam.Tests
             Assert.Equal(new[] { "u1", "pw", "C01", "Acme Ltd", "ACME", "/data", "p0", "OPT", "SQLOLEDB", "VSPSQL2K",
                                  "db1", "sa", "/shared", "/in", "/out" }, Fields(param));
             Assert.True(param.GetParams(reference, ExeName, "/bin"));
+            // The file is closed again: it can be opened with no sharing.
+            new FileStream(reference.Substring("%^%REFERENCEFILE:".Length), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -105,6 +107,7 @@ namespace ShoperParam.Tests
             string path = Path.GetTempFileName();
             File.WriteAllText(path, "0/VATESTING    " + MultiLine + "\r\n");
             Assert.False(param.GetParams("%^%REFERENCEFILE:" + path, ExeName, "/bin"));
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
             Assert.Equal(Line.Split(','), Fields(param));
         }
     }
