@@ -18,20 +18,23 @@ namespace ShoperParam
             LogFile.Close();
         }
 
+        static readonly object LogLock = new object();
         public static void WriteLine(string Message)
         {
-            // Only writes to an existing file take the lock and a timestamp. The first call opens
-            // ProcessLog.log for append in the working directory and writes its message without a
-            // timestamp.
-            if(LogFile != null)
-                lock(LogFile)
+            // Every call takes the lock, so the file is opened once. Only writes to an existing file
+            // take a timestamp. The first call opens ProcessLog.log for append in the working
+            // directory and writes its message without a timestamp.
+            lock(LogLock)
+            {
+                if(LogFile != null)
                     LogFile.WriteLine($"{DateTime.Now.ToShortDateString()}"
                         + $"{DateTime.Now.ToLongTimeString()} : {Message}");
-            else
-            {
-                LogFile = new System.IO.StreamWriter("ProcessLog.log",true);
-                LogFile.AutoFlush = true;
-                LogFile.WriteLine(Message);
+                else
+                {
+                    LogFile = new System.IO.StreamWriter("ProcessLog.log",true);
+                    LogFile.AutoFlush = true;
+                    LogFile.WriteLine(Message);
+                }
             }
         }
     }
