@@ -321,13 +321,12 @@ namespace ShoperParam
                     int strlen = (int)str.BaseStream.Length - 2;
                     str.Close();
                     System.IO.FileStream str1 = new System.IO.FileStream(arg1, System.IO.FileMode.Open);
-                    byte[] lbuf = new byte[1];
                     // The first 15 characters hold the expected checksum as a decimal number,
                     // padded with spaces that Trim removes.
-                    long WS_DECRYPT_CHKSUM = Convert.ToInt64(testStr.ToString().Substring(0, 15).Trim());
+                    long WS_DECRYPT_CHKSUM = Convert.ToInt64(testStr.Substring(0, 15).Trim());
 
 
-                    lbuf = new byte[strlen];
+                    byte[] lbuf = new byte[strlen];
                     str1.Read(lbuf, 0, strlen);
                     str1.Close();
 
@@ -338,13 +337,9 @@ namespace ShoperParam
                     // decoded ones.
                     for (int ctr = 15; ctr < strlen; ctr++)
                     {
-                        long temp = Convert.ToInt64(lbuf.GetValue(ctr));
-                        byte abc = (byte)lbuf.GetValue(ctr);
-                        abc = (byte)((byte)lbuf.GetValue(ctr) - 12);
-                        char strc = (char)abc;
-                        param.Append(strc);
+                        param.Append((char)(byte)(lbuf[ctr] - 12));
 
-                        chksum = chksum + ((Convert.ToInt64(lbuf.GetValue(ctr)) * (ctr - 14)));
+                        chksum = chksum + ((long)lbuf[ctr] * (ctr - 14));
                     }
                     // On a mismatch nothing is parsed and the fields keep their previous values.
                     if (WS_DECRYPT_CHKSUM != chksum)
