@@ -166,10 +166,9 @@ namespace ShoperParam
         {
             try
             {
-                string[] words = null;
                 // The line needs at least 15 comma-separated fields, or indexing throws
                 // IndexOutOfRangeException, which is rethrown.
-                words = arg.Split(',');
+                string[] words = arg.Split(',');
 
                 int i = 0;
                 _userid = words[i++];
@@ -250,8 +249,7 @@ namespace ShoperParam
 
             try
             {
-                String arg = "";
-                arg = prepareCommandLine(strParams: strParam);
+                String arg = prepareCommandLine(strParams: strParam);
                 // The marker selects the reference-file route. Otherwise PrepareParameters reads
                 // the plain fields without any '#' splitting or connection strings.
                 if (arg.Contains("%^%REFERENCEFILE"))
@@ -373,9 +371,9 @@ namespace ShoperParam
             {
                 if (strParams.Length > 1)
                 {
-                    foreach (string arg_loopVariable in strParams)
+                    foreach (string param in strParams)
                     {
-                        arg = arg + " " + arg_loopVariable;
+                        arg = arg + " " + param;
                     }
                 }
                 else if (strParams.Length == 1)
