@@ -297,10 +297,10 @@ namespace ShoperParam
                 // exeName must be at least 8 characters, because six characters are taken from
                 // index 2.
                 exeName = exeName.Substring(2, 6);
-                string arg1 = exePath + @"\TR" + exeName + @".TMP";
-                arg1 = arg.Substring(inx);
+                string refFilePath = exePath + @"\TR" + exeName + @".TMP";
+                refFilePath = arg.Substring(inx);
 
-                System.IO.StreamReader str = new System.IO.StreamReader(arg1);
+                System.IO.StreamReader str = new System.IO.StreamReader(refFilePath);
                 string testStr = str.ReadToEnd();
                 long chksum = 0L;
                 // Characters 1 to 10 are compared and character 0 is skipped. A match returns
@@ -318,7 +318,7 @@ namespace ShoperParam
                     // checksum.
                     int strlen = (int)str.BaseStream.Length - 2;
                     str.Close();
-                    System.IO.FileStream str1 = new System.IO.FileStream(arg1, System.IO.FileMode.Open);
+                    System.IO.FileStream str1 = new System.IO.FileStream(refFilePath, System.IO.FileMode.Open);
                     // The first 15 characters hold the expected checksum as a decimal number,
                     // padded with spaces that Trim removes.
                     long WS_DECRYPT_CHKSUM = Convert.ToInt64(testStr.Substring(0, 15).Trim());
