@@ -142,7 +142,7 @@ namespace ShoperParam
                     tempConnection.ConnectionString = sqlBuilder.ConnectionString;
                     tempConnection.Open();
                     return tempConnection;
-                };
+                }
 
                 if (ShoperParams.SqlConn.State == System.Data.ConnectionState.Open)
                 {
